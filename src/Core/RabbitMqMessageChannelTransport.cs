@@ -34,7 +34,7 @@ internal sealed class RabbitMqMessageChannelTransport : IMessageChannelTransport
             return;
         }
 
-        var factoryBuilder = new ConnectionFactoryBuilder(_config, _options, _licenseOptions, addressResolutionRole: QueueNaming.Channel);
+        var factoryBuilder = new ConnectionFactoryBuilder(_config, _options, _licenseOptions, connectionRole: QueueNaming.Channel);
         var factory = await factoryBuilder.BuildAsync(cancellationToken);
 
         try
@@ -59,7 +59,7 @@ internal sealed class RabbitMqMessageChannelTransport : IMessageChannelTransport
                 $"Connection was rejected by server. Host={factory.HostName}:{factory.Port} VHost={factory.VirtualHost}. Broker message: {brokerReason}", ex);
         }
 
-        if (options.Direction != MessageChannelDirection.PublishOnly)
+        if (options.Direction != MessageChannelDirection.SendOnly)
         {
             var consumerChannel = _channel;
             // Exclusive, auto-delete and non-durable: the queue belongs to this connection and
