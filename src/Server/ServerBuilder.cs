@@ -1,6 +1,7 @@
 namespace SecureConnect.Server;
 
 using SecureConnect.Configuration;
+using SecureConnect.Core;
 using SecureConnect.Server.Handlers;
 
 /// <summary>
@@ -44,6 +45,35 @@ public class ServerBuilder
     {
         var pingHandler = new PingHandler();
         _server.RegisterHandler("PING", pingHandler.HandleAsync);
+        return this;
+    }
+
+    /// <summary>
+    /// Registers the built-in file handlers (LIST, RETR, STOR, DELE, MKD, RMD, HASH, ABOR) on a files root.
+    /// </summary>
+    /// <param name="baseDirectory">The files root that every request path is combined under.</param>
+    /// <returns>The builder for fluent method chaining.</returns>
+    public ServerBuilder WithFileHandlers(string baseDirectory)
+    {
+        _server.RegisterHandler(ProtocolConstants.Commands.List, new ListDirectoryHandler(baseDirectory).HandleAsync);
+        _server.RegisterHandler(ProtocolConstants.Commands.Retrieve, new RetrieveFileHandler(baseDirectory).HandleAsync);
+        _server.RegisterHandler(ProtocolConstants.Commands.Store, new StoreFileHandler(baseDirectory).HandleAsync);
+        _server.RegisterHandler(ProtocolConstants.Commands.Delete, new DeleteFileHandler(baseDirectory).HandleAsync);
+        _server.RegisterHandler(ProtocolConstants.Commands.MakeDirectory, new MakeDirectoryHandler(baseDirectory).HandleAsync);
+        _server.RegisterHandler(ProtocolConstants.Commands.RemoveDirectory, new RemoveDirectoryHandler(baseDirectory).HandleAsync);
+        _server.RegisterHandler(ProtocolConstants.Commands.Hash, new HashFileHandler(baseDirectory).HandleAsync);
+        _server.RegisterHandler(ProtocolConstants.Commands.Abort, new AbortTransferHandler(_server.AbortTransfer).HandleAsync);
+        return this;
+    }
+
+    /// <summary>
+    /// Registers the built-in SQL handler on a SQLite database.
+    /// </summary>
+    /// <param name="connectionString">The SQLite connection string.</param>
+    /// <returns>The builder for fluent method chaining.</returns>
+    public ServerBuilder WithSqlHandler(string connectionString)
+    {
+        _server.RegisterHandler(ProtocolConstants.Commands.Sql, new SqlQueryHandler(connectionString).HandleAsync);
         return this;
     }
 
