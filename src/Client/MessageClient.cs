@@ -293,10 +293,8 @@ namespace SecureConnect.Client
                 }
             };
 
-            // Start consuming - use the queue from the channel
-            string queueToConsume = _rabbitChannel.CurrentQueue ?? string.Empty;
-            // Consumes from the channel's CurrentQueue, the last queue it declared, not from
-            // queueName; queueName is only validated.
+            // Start consuming from the named queue
+            string queueToConsume = queueName;
             string consumerTag = await _rabbitChannel.BasicConsumeAsync(
                 queue: queueToConsume,
                 autoAck: false,
