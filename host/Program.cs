@@ -52,8 +52,19 @@ public static class Program
     /// </summary>
     private sealed class HostSettings
     {
+        /// <summary>
+        /// The broker and the queue the server listens on.
+        /// </summary>
         public RabbitMQConfig RabbitMQ { get; set; } = new();
+
+        /// <summary>
+        /// The folder the file commands work in.
+        /// </summary>
         public string FilesRoot { get; set; } = "data/files";
+
+        /// <summary>
+        /// The SQLite database the SQL command queries.
+        /// </summary>
         public string SqliteConnectionString { get; set; } = "Data Source=data/backend.db";
     }
 }
