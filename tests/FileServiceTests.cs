@@ -52,6 +52,12 @@ public class FileServiceTests : IAsyncLifetime
         var missing = await _client.ListDirectoryAsync("nope");
         Assert.False(missing.Success);
         Assert.Equal("Folder not found", missing.ErrorMessage);
+        foreach (var bad in new[] { "", "../.." })
+        {
+            var refused = await _client.ListDirectoryAsync(bad);
+            Assert.False(refused.Success);
+            Assert.StartsWith("File read error: ", refused.ErrorMessage);
+        }
     }
 
     [Fact]

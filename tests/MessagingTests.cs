@@ -47,8 +47,17 @@ public class MessagingTests
         var json = await TakeAsync(received, m => m.StartsWith('{'));
         Assert.Equal(new Order(7, "tea"), JsonSerializer.Deserialize<Order>(json));
 
+        // A configured exchange is where the publisher publishes.
+        var topicConfig = Broker.NewConfig();
+        topicConfig.ExchangeName = "amq.topic";
+        var topicKey = key + ".topic";
+        using var topicPublisher = new MessageClient(topicConfig);
+        var topicSubscription = subscriber.SubscribeWithRoutingKeyAsync("amq.topic", topicKey, (string message) => received.Add(message), stop.Token);
+        await TakeAsync(received, m => m == "on topic", () => topicPublisher.PublishAsync(topicKey, "on topic"));
+
         stop.Cancel();
         await subscription;
+        await topicSubscription;
     }
 
     [Fact]

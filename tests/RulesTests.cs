@@ -23,11 +23,11 @@ public class RulesTests
     [Fact]
     public void CsvRepliesParseIntoColumnsTypesAndRows()
     {
-        var (columns, types, rows) = MessageUtilities.ParseCsvResponse("id,name\r\nINTEGER,TEXT\r\n1,apple\r\n2,pear\r\n");
+        var (columns, types, rows) = MessageUtilities.ParseCsvResponse("id,name\r\nINTEGER,TEXT\r\n1,apple\r\n2,\r\n");
 
         Assert.Equal(new[] { "id", "name" }, columns);
         Assert.Equal(new[] { "INTEGER", "TEXT" }, types);
-        Assert.Equal(new[] { new List<string> { "1", "apple" }, new List<string> { "2", "pear" } }, rows);
+        Assert.Equal(new[] { new List<string> { "1", "apple" }, new List<string> { "2", "" } }, rows);
         Assert.Empty(MessageUtilities.ParseCsvResponse(" ").columns);
     }
 

@@ -206,7 +206,7 @@ namespace SecureConnect.Client
 
                 // Use the configured exchange name
                 await _rabbitChannel.BasicPublishAsync(
-                    exchange: _exchangeName,
+                    exchange: string.IsNullOrEmpty(_config.ExchangeName) ? _exchangeName : _config.ExchangeName,
                     routingKey: routingKey,
                     mandatory: false,
                     basicProperties: properties,

@@ -68,7 +68,6 @@ public static class MessageUtilities
         for (int i = 2; i < lines.Length; i++)
         {
             var row = ParseCsvLine(lines[i]);
-            // Rows made of only empty cells are dropped.
             if (row.Count > 0)
                 rows.Add(row);
         }
@@ -86,11 +85,8 @@ public static class MessageUtilities
         var values = line.Split(',');
         foreach (var value in values)
         {
-            var trimmed = value.Trim();
-            // Empty cells are dropped, so a row with a blank field comes back shorter and its
-            // values no longer line up with columns.
-            if (!string.IsNullOrEmpty(trimmed))
-                result.Add(trimmed);
+            // Empty cells stay as empty strings, so values line up with columns.
+            result.Add(value.Trim());
         }
         return result;
     }

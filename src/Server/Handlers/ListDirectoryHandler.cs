@@ -31,14 +31,14 @@ public class ListDirectoryHandler : ChunkedCommandHandler
 
             if (string.IsNullOrWhiteSpace(relativePath))
             {
-                await SendErrorResponseAsync(channel, context, ProtocolConstants.ErrorMessages.InvalidPath, cancellationToken);
+                await SendErrorResponseAsync(channel, context, $"{ProtocolConstants.ErrorMessages.FileReadError}: {ProtocolConstants.ErrorMessages.InvalidPath}", cancellationToken);
                 return;
             }
 
             var fullPath = PathValidator.CombineSafely(_baseDirectory, relativePath);
             if (fullPath == null)
             {
-                await SendErrorResponseAsync(channel, context, ProtocolConstants.ErrorMessages.PathTraversalDetected, cancellationToken);
+                await SendErrorResponseAsync(channel, context, $"{ProtocolConstants.ErrorMessages.FileReadError}: {ProtocolConstants.ErrorMessages.PathTraversalDetected}", cancellationToken);
                 return;
             }
 
@@ -61,7 +61,7 @@ public class ListDirectoryHandler : ChunkedCommandHandler
         }
         catch (UnauthorizedAccessException)
         {
-            await SendErrorResponseAsync(channel, context, ProtocolConstants.ErrorMessages.AccessDenied, cancellationToken);
+            await SendErrorResponseAsync(channel, context, $"{ProtocolConstants.ErrorMessages.FileReadError}: {ProtocolConstants.ErrorMessages.AccessDenied}", cancellationToken);
         }
         catch (Exception ex)
         {
