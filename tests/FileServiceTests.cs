@@ -67,6 +67,8 @@ public class FileServiceTests : IAsyncLifetime
         File.WriteAllBytes(OnServer("big.bin"), data);
 
         Assert.Equal(data, await _client.DownloadFileAsync("big.bin"));
+        File.WriteAllBytes(OnServer("empty.bin"), []);
+        Assert.Empty(await _client.DownloadFileAsync("empty.bin"));
 
         var missing = await Assert.ThrowsAsync<IOException>(() => _client.DownloadFileAsync("missing.bin"));
         Assert.Equal("File not found", missing.Message);
@@ -162,17 +164,18 @@ public class FileServiceTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task AnAbortedUploadIsNotStored()
+    public async Task AnAbortedOrAbandonedUploadIsNotStored()
     {
         // The upload is sent by hand so that its correlation id is known; confirmed publishes keep the order.
         var factory = new ConnectionFactory { HostName = _config.HostName };
         await using var connection = await factory.CreateConnectionAsync();
         await using var channel = await connection.CreateChannelAsync(new CreateChannelOptions(true, true));
         var correlationId = Guid.NewGuid().ToString();
-        async Task SendAsync(string? type, byte[] body) => await channel.BasicPublishAsync("", _config.QueueName, false,
-            new BasicProperties { CorrelationId = correlationId, MessageId = "STOR", Type = type }, body);
+        async Task SendAsync(string? type, byte[] body, string queue = "", string? id = null) => await channel.BasicPublishAsync("", queue == "" ? _config.QueueName : queue, false,
+            new BasicProperties { CorrelationId = id ?? correlationId, MessageId = "STOR", Type = type }, body);
+        byte[] Request(string path) => JsonSerializer.SerializeToUtf8Bytes(new StoreFileRequest { DestinationPath = path });
 
-        await SendAsync(null, JsonSerializer.SerializeToUtf8Bytes(new StoreFileRequest { DestinationPath = "aborted.bin" }));
+        await SendAsync(null, Request("aborted.bin"));
         await SendAsync("1", new byte[100]);
         var aborted = await _client.AbortTransferAsync(correlationId, "test");
         await SendAsync("0", Encoding.UTF8.GetBytes("End of upload"));
@@ -182,5 +185,18 @@ public class FileServiceTests : IAsyncLifetime
         // The server handles its queue in order: once LIST answers, the terminator has been handled.
         Assert.True((await _client.ListDirectoryAsync("/")).Success);
         Assert.False(File.Exists(OnServer("aborted.bin")));
+
+        // An upload left idle past the timeout is dropped when another one begins.
+        var quick = Broker.NewConfig();
+        using var quickServer = new ServerBuilder(quick, new SecureConnectOptions { DefaultTimeoutMs = 300 }).WithFileHandlers(_root).Build();
+        await quickServer.StartAsync();
+        await SendAsync(null, Request("idle.bin"), quick.QueueName);
+        await SendAsync("1", new byte[100], quick.QueueName);
+        await Task.Delay(600);
+        await SendAsync(null, Request("next.bin"), quick.QueueName, Guid.NewGuid().ToString());
+        await SendAsync("0", Encoding.UTF8.GetBytes("End of upload"), quick.QueueName);
+        using var quickClient = await FileServiceClient.CreateAsync(quick);
+        Assert.True((await quickClient.ListDirectoryAsync("/")).Success);
+        Assert.False(File.Exists(OnServer("idle.bin")));
     }
 }

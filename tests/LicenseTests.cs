@@ -36,6 +36,14 @@ public class LicenseTests
         public TimeSpan? GetTokenValidityDuration() => null;
     }
 
+    /// <summary>
+    /// The context of a single thread that is blocked in the call under test: what is posted to it never runs.
+    /// </summary>
+    private sealed class BlockedThreadContext : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object? state) { }
+    }
+
     [Fact]
     public async Task FileProviderReadsThePayloadFileAndCachesIt()
     {
@@ -123,5 +131,18 @@ public class LicenseTests
 
         var refused = await Assert.ThrowsAsync<BrokerUnreachableException>(() => SecureConnectClient.CreateAsync(Broker.NewConfig(), licenseOptions: options));
         Assert.IsType<AuthenticationFailureException>(refused.InnerException);
+
+        // A licence loaded asynchronously does not hang a connect made from a single-threaded context.
+        var slowOptions = new LicenseOptions { Provider = new CallbackLicenseProvider(async _ => { await Task.Delay(10); return Payload(Token(TimeSpan.FromHours(1))); }) };
+        using var manager = new ConnectionManager(Broker.NewConfig(), licenseOptions: slowOptions);
+        Task? connect = null;
+        var thread = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new BlockedThreadContext());
+            connect = manager.ConnectAsync();
+        }) { IsBackground = true };
+        thread.Start();
+        Assert.True(thread.Join(TimeSpan.FromSeconds(10)));
+        await Assert.ThrowsAsync<BrokerUnreachableException>(() => connect!);
     }
 }

@@ -16,6 +16,8 @@ public class ManagementTests
         Assert.Equal("/", queue.Vhost);
         Assert.True(queue.Exclusive);
         Assert.True(queue.AutoDelete);
+        // The vhost may also be given URL-encoded.
+        Assert.Single(await management.GetQueuesAsync("%2F"), q => q.Name == config.QueueName);
 
         using var wrong = new ManagementServiceClient(new ManagementApiOptions { Username = "guest", Password = "wrong" });
         await Assert.ThrowsAsync<HttpRequestException>(() => wrong.GetQueuesAsync("/"));

@@ -3,6 +3,7 @@ using System.Text;
 using System.Text.Json;
 using RabbitMQ.Client;
 using SecureConnect.Client;
+using SecureConnect.Configuration;
 
 namespace SecureConnect.Tests;
 
@@ -36,6 +37,8 @@ public class MessagingTests
         Assert.True(subscriber.Connect());
         Assert.Equal(new[] { true }, states);
         await Assert.ThrowsAsync<ArgumentException>(() => publisher.PublishAsync("", "lost"));
+        using (var unreachable = new MessageClient(new RabbitMQConfig { Port = 1 }))
+            await Assert.ThrowsAsync<InvalidOperationException>(() => unreachable.PublishAsync(key, "lost"));
 
         var received = new BlockingCollection<string>();
         using var stop = new CancellationTokenSource();
@@ -83,6 +86,11 @@ public class MessagingTests
             Assert.Equal("order-1", await TakeAsync(received, _ => true));
             stop.Cancel();
             await subscription;
+
+            // A cancelled subscription takes no more: the next message waits in the queue.
+            await publisher.PublishAsync(queue, "order-2");
+            Assert.False(received.TryTake(out _, 1000));
+            Assert.NotNull(await channel.BasicGetAsync(queue, autoAck: true));
         }
         finally
         {
@@ -95,11 +103,17 @@ public class MessagingTests
     {
         var config = Broker.NewConfig();
         var key = "tests.channel." + Guid.NewGuid().ToString("N");
-        using var receiver = new MessageChannel(config, new MessageChannelOptions { Direction = MessageChannelDirection.ReceiveOnly, SubscriptionRoutingKeys = new[] { key } });
+        var receiverOptions = new MessageChannelOptions { Direction = MessageChannelDirection.ReceiveOnly, SubscriptionRoutingKeys = new[] { key } };
+        using var receiver = new MessageChannel(config, receiverOptions);
         using var sender = new MessageChannel(config, new MessageChannelOptions { Direction = MessageChannelDirection.SendOnly, PublishRoutingKey = key });
         var arrived = new TaskCompletionSource<MessageReceivedEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
         receiver.MessageReceived += (_, message) => arrived.TrySetResult(message);
 
+        // A failed start leaves nothing open, so a start after the mistake is mended goes through.
+        receiverOptions.ExchangeName = "tests.missing." + Guid.NewGuid().ToString("N");
+        await Assert.ThrowsAnyAsync<Exception>(() => receiver.StartAsync());
+        Assert.False(receiver.IsConnected);
+        receiverOptions.ExchangeName = "amq.direct";
         await receiver.StartAsync();
         await sender.StartAsync();
         Assert.True(receiver.IsConnected && sender.IsConnected);

@@ -16,6 +16,7 @@ public class RulesTests
         Assert.True(MessageUtilities.IsErrorMessage("Folder not found"));
         Assert.True(MessageUtilities.IsErrorMessage("Unsupported statement type"));
         Assert.True(MessageUtilities.IsErrorMessage("Empty result from query"));
+        Assert.True(MessageUtilities.IsErrorMessage("Path traversal detected"));
         Assert.False(MessageUtilities.IsErrorMessage("End of list"));
         Assert.False(MessageUtilities.IsErrorMessage(""));
     }

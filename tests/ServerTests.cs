@@ -3,6 +3,7 @@ using System.Text;
 using RabbitMQ.Client;
 using RabbitMQ.Client.Exceptions;
 using SecureConnect.Client;
+using SecureConnect.Configuration;
 using SecureConnect.Server;
 using SecureConnect.Server.Handlers;
 
@@ -52,5 +53,13 @@ public class ServerTests
         var large = Convert.ToBase64String(RandomNumberGenerator.GetBytes(15000));
         var echoed = await client.SendChunkedAsync(config.QueueName, Encoding.UTF8.GetBytes("ECHO " + large));
         Assert.Equal(large, Encoding.UTF8.GetString(echoed));
+        // Bytes that are not UTF-8 travel unchanged.
+        byte[] binary = [0xFF, 0x00, 0xC3, 0x28, 0x80];
+        Assert.Equal(binary, await client.SendChunkedAsync(config.QueueName, [.. "ECHO "u8, .. binary]));
+
+#pragma warning disable CS0618 // the legacy constructor is the case here
+        using var legacy = new RpcClient(config, new SecureConnectOptions { DefaultTimeoutMs = 5000 });
+#pragma warning restore CS0618
+        Assert.Equal("the old way", Encoding.UTF8.GetString(await legacy.CallAsync(config.QueueName, "ECHO the old way")));
     }
 }

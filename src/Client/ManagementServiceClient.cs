@@ -54,7 +54,7 @@ namespace SecureConnect.Client
 
         public async Task<IReadOnlyList<QueueInfo>> GetQueuesAsync(string vhost, CancellationToken cancellationToken = default)
         {
-            var encodedVhost = Uri.EscapeDataString(vhost);
+            var encodedVhost = Uri.EscapeDataString(Uri.UnescapeDataString(vhost));
             var requestUri = new Uri(_baseUri, $"/api/queues/{encodedVhost}");
 
             HttpResponseMessage response;

@@ -184,9 +184,9 @@ namespace SecureConnect.Client
             // Ensure connection is established
             if (_rabbitChannel == null || !_isConnected)
             {
-                // The result is ignored; if connecting fails the channel stays null and the
-                // message is dropped silently by the check below rather than throwing.
-                await ConnectInternalAsync();
+                // A failed connect throws rather than dropping the message.
+                if (!await ConnectInternalAsync())
+                    throw new InvalidOperationException("Failed to establish connection");
             }
 
             if (_rabbitChannel != null)
@@ -283,13 +283,13 @@ namespace SecureConnect.Client
                     messageHandler(ea.Body.ToArray());
                     // multiple is true, so this ack also confirms every earlier unacknowledged
                     // delivery on the channel, including ones still being handled elsewhere.
-                    await _rabbitChannel.BasicAckAsync(ea.DeliveryTag, true, cancellationToken);
+                    await _rabbitChannel.BasicAckAsync(ea.DeliveryTag, true);
                 }
                 catch (Exception)
                 {
                     // requeue is true: the failed message goes back on the queue rather than being
                     // discarded.
-                    await _rabbitChannel.BasicNackAsync(ea.DeliveryTag, false, true, cancellationToken);
+                    await _rabbitChannel.BasicNackAsync(ea.DeliveryTag, false, true);
                 }
             };
 
@@ -303,7 +303,7 @@ namespace SecureConnect.Client
             // Track this subscription for cleanup (thread-safe)
             lock (_subscriptionLock)
             {
-                // Recorded so Dispose can cancel the consumer; entries are never removed when the
+                // Recorded so Dispose can cancel the consumer; the entry is removed when the
                 // monitoring loop ends.
                 _activeSubscriptions.Add((_rabbitChannel, consumerTag));
             }
@@ -332,6 +332,8 @@ namespace SecureConnect.Client
             catch (OperationCanceledException)
             {
             }
+
+            await EndSubscriptionAsync(_rabbitChannel, consumerTag);
         }
 
         /// <summary>
@@ -414,11 +416,11 @@ namespace SecureConnect.Client
                 {
                     messageHandler(ea.Body.ToArray());
                     // Same cumulative ack as the queue subscription: multiple is true.
-                    await _rabbitChannel.BasicAckAsync(ea.DeliveryTag, true, cancellationToken);
+                    await _rabbitChannel.BasicAckAsync(ea.DeliveryTag, true);
                 }
                 catch (Exception)
                 {
-                    await _rabbitChannel.BasicNackAsync(ea.DeliveryTag, false, true, cancellationToken);
+                    await _rabbitChannel.BasicNackAsync(ea.DeliveryTag, false, true);
                 }
             };
 
@@ -453,6 +455,8 @@ namespace SecureConnect.Client
             catch (OperationCanceledException)
             {
             }
+
+            await EndSubscriptionAsync(_rabbitChannel, consumerTag);
         }
 
         /// <summary>
@@ -489,6 +493,27 @@ namespace SecureConnect.Client
                     messageHandler(message);
                 }
             }, cancellationToken);
+        }
+
+        /// <summary>
+        /// Ends a subscription whose token was cancelled: cancels its consumer, unless Dispose already did
+        /// </summary>
+        private async Task EndSubscriptionAsync(IChannel channel, string consumerTag)
+        {
+            lock (_subscriptionLock)
+            {
+                if (!_activeSubscriptions.Remove((channel, consumerTag)))
+                    return;
+            }
+
+            try
+            {
+                await channel.BasicCancelAsync(consumerTag);
+            }
+            catch
+            {
+                // The channel may already be closed
+            }
         }
 
         /// <summary>

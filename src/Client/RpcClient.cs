@@ -135,9 +135,9 @@ namespace SecureConnect.Client
         [Obsolete("Use CreateAsync instead to avoid deadlocks with async licensing")]
         public RpcClient(RabbitMQConfig config, SecureConnectOptions? options = null, LicenseOptions? licenseOptions = null)
         {
-            // Blocks on the async factory and copies the new instance's fields; the shutdown and
-            // receive handlers stay bound to that inner instance, so ConnectionShutdown on this
-            // object is never raised.
+            // Blocks on the async factory and copies the new instance's fields; the receive handler
+            // stays bound to that inner instance, so this object shares its maps of pending calls and
+            // passes its ConnectionShutdown on.
             var instance = CreateAsync(config, options, licenseOptions).GetAwaiter().GetResult();
             
             _connection = instance._connection;
@@ -145,6 +145,9 @@ namespace SecureConnect.Client
             _replyQueueName = instance._replyQueueName;
             _consumer = instance._consumer;
             _options = instance._options;
+            _callbackMapper = instance._callbackMapper;
+            _chunkedHandlers = instance._chunkedHandlers;
+            instance.ConnectionShutdown += (sender, args) => ConnectionShutdown?.Invoke(this, args);
         }
 
         private Task HandleChunkedResponse(string correlationId, BasicDeliverEventArgs ea)
@@ -213,7 +216,7 @@ namespace SecureConnect.Client
                 cancellationToken: cancellationToken);
 
             // Wait for response with timeout
-            cancellationToken.Register(() => _callbackMapper.TryRemove(props.CorrelationId, out _));
+            using var registration = cancellationToken.Register(() => _callbackMapper.TryRemove(props.CorrelationId, out _));
             
             // The timeout covers only the wait after publishing, not the publish itself;
             // DefaultTimeoutMs 5000 means five seconds from here.
@@ -269,7 +272,7 @@ namespace SecureConnect.Client
                 cancellationToken: cancellationToken);
 
             // Wait for response
-            cancellationToken.Register(() => _callbackMapper.TryRemove(props.CorrelationId, out _));
+            using var registration = cancellationToken.Register(() => _callbackMapper.TryRemove(props.CorrelationId, out _));
             using (var cts = new CancellationTokenSource(_options.DefaultTimeoutMs))
             using (var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, cts.Token))
             {
@@ -339,7 +342,7 @@ namespace SecureConnect.Client
             }
 
             // Wait for response
-            cancellationToken.Register(() => _callbackMapper.TryRemove(correlationId, out _));
+            using var registration = cancellationToken.Register(() => _callbackMapper.TryRemove(correlationId, out _));
             // The timeout starts only after every chunk is published, so a slow upload does not
             // count against it.
             using (var cts = new CancellationTokenSource(_options.DefaultTimeoutMs))

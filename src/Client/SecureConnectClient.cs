@@ -72,12 +72,8 @@ namespace SecureConnect.Client
         /// </summary>
         public async Task<byte[]> SendChunkedAsync(string routingKey, byte[] data, CancellationToken cancellationToken = default)
         {
-            // Bytes are decoded as UTF-8 and re-encoded by the call, so input that is not valid
-            // UTF-8 is altered by replacement characters before sending.
-            var message = System.Text.Encoding.UTF8.GetString(data);
-            // CallChunkedAsync sends the whole message in one publish; only a reply can come back
-            // in chunks.
-            return await _rpcClient.CallChunkedAsync(routingKey, message, cancellationToken: cancellationToken);
+            // The bytes are sent as they are, in one publish; only a reply can come back in chunks.
+            return await _rpcClient.CallAsync(routingKey, data, cancellationToken: cancellationToken);
         }
 
         /// <summary>

@@ -112,9 +112,12 @@ public class ChunkedResponseBuilder
             if (_error != null)
                 throw new InvalidOperationException("Cannot get data when error occurred", _error);
 
-            // With no data chunks, the terminator text itself is returned as the data.
+            // With no data chunks, an end-of-transfer terminator means empty data; any other
+            // terminator text (an error reply) is itself returned as the data.
             if (_chunks.Count == 0)
-                return Encoding.UTF8.GetBytes(_terminationMessage ?? string.Empty);
+                return MessageUtilities.IsSuccessMessage(_terminationMessage ?? string.Empty)
+                    ? Array.Empty<byte>()
+                    : Encoding.UTF8.GetBytes(_terminationMessage ?? string.Empty);
 
             // Sum is int and overflows past about 2 GB of total data.
             byte[] result = new byte[_chunks.Sum(c => c.Length)];

@@ -32,7 +32,8 @@ public class ConnectionManager : IConnectionManager, IDisposable
             return;
 
         // Async calls are blocked on inside the lock because await is not allowed within a lock
-        // statement; this blocks the calling thread during connect.
+        // statement; this blocks the calling thread during connect. They run on the thread pool,
+        // so a caller's synchronization context is not needed to finish them.
         lock (_lock)
         {
             // Rechecked under the lock so two concurrent callers do not both open a connection.
@@ -40,8 +41,10 @@ public class ConnectionManager : IConnectionManager, IDisposable
                 return;
 
             var connectionFactoryBuilder = new ConnectionFactoryBuilder(_config, _options, _licenseOptions);
-            var factory = connectionFactoryBuilder.BuildAsync(cancellationToken).GetAwaiter().GetResult();
-            _connection = factory.CreateConnectionAsync(cancellationToken).GetAwaiter().GetResult();
+            var factory = Task.Run(() => connectionFactoryBuilder.BuildAsync(cancellationToken)).GetAwaiter().GetResult();
+            // A connection the broker closed is released before it is replaced.
+            _connection?.Dispose();
+            _connection = Task.Run(() => factory.CreateConnectionAsync(cancellationToken)).GetAwaiter().GetResult();
         }
 
         await Task.CompletedTask;
@@ -69,8 +72,7 @@ public class ConnectionManager : IConnectionManager, IDisposable
     public async Task<IChannel> CreateChannelAsync(CancellationToken cancellationToken = default)
     {
         var connection = GetConnection();
-        // The cancellation token is not passed on to channel creation.
-        return await connection.CreateChannelAsync();
+        return await connection.CreateChannelAsync(cancellationToken: cancellationToken);
     }
 
     public void Dispose()

@@ -31,11 +31,17 @@ public static class MessageUtilities
         if (string.IsNullOrEmpty(message))
             return false;
         // Substring match, so any message containing "error" anywhere, in any case, counts as an
-        // error.
+        // error; the other defined error texts match exactly.
         return message.IndexOf("error", StringComparison.OrdinalIgnoreCase) >= 0 ||
                message.IndexOf("not found", StringComparison.OrdinalIgnoreCase) >= 0 ||
                message == "Unsupported statement type" || 
-               message == "Empty result from query";
+               message == "Empty result from query" ||
+               message == "Access denied" ||
+               message == "Invalid path" ||
+               message == "Path traversal detected" ||
+               message == "File already exists" ||
+               message == "Directory already exists" ||
+               message == "Directory not empty";
     }
 
     /// <summary>

@@ -37,70 +37,80 @@ internal sealed class RabbitMqMessageChannelTransport : IMessageChannelTransport
         var factoryBuilder = new ConnectionFactoryBuilder(_config, _options, _licenseOptions, connectionRole: QueueNaming.Channel);
         var factory = await factoryBuilder.BuildAsync(cancellationToken);
 
+        // A failure anywhere after the connection opens closes what was opened, so IsConnected
+        // reads false and a later start begins afresh.
         try
         {
-            _connection = await factory.CreateConnectionAsync(cancellationToken);
-            // The broker can close a newly created connection, for example on rejected
-            // credentials; this surfaces its reply text instead of failing later at channel
-            // creation.
-            if (!_connection.IsOpen)
+            try
             {
-                var closeReason = _connection.CloseReason?.ReplyText ?? "Connection was closed by the server before a channel could be created.";
+                _connection = await factory.CreateConnectionAsync(cancellationToken);
+                // The broker can close a newly created connection, for example on rejected
+                // credentials; this surfaces its reply text instead of failing later at channel
+                // creation.
+                if (!_connection.IsOpen)
+                {
+                    var closeReason = _connection.CloseReason?.ReplyText ?? "Connection was closed by the server before a channel could be created.";
+                    throw new InvalidOperationException(
+                        $"Connection was rejected by server. Host={factory.HostName}:{factory.Port} VHost={factory.VirtualHost}. Broker message: {closeReason}");
+                }
+
+                _channel = await _connection.CreateChannelAsync();
+            }
+            catch (RabbitMQ.Client.Exceptions.AlreadyClosedException ex)
+            {
+                var brokerReason = ex.ShutdownReason?.ReplyText ?? ex.Message;
                 throw new InvalidOperationException(
-                    $"Connection was rejected by server. Host={factory.HostName}:{factory.Port} VHost={factory.VirtualHost}. Broker message: {closeReason}");
+                    $"Connection was rejected by server. Host={factory.HostName}:{factory.Port} VHost={factory.VirtualHost}. Broker message: {brokerReason}", ex);
             }
 
-            _channel = await _connection.CreateChannelAsync();
-        }
-        catch (RabbitMQ.Client.Exceptions.AlreadyClosedException ex)
-        {
-            var brokerReason = ex.ShutdownReason?.ReplyText ?? ex.Message;
-            throw new InvalidOperationException(
-                $"Connection was rejected by server. Host={factory.HostName}:{factory.Port} VHost={factory.VirtualHost}. Broker message: {brokerReason}", ex);
-        }
-
-        if (options.Direction != MessageChannelDirection.SendOnly)
-        {
-            var consumerChannel = _channel;
-            // Exclusive, auto-delete and non-durable: the queue belongs to this connection and
-            // disappears with it.
-            var queue = await consumerChannel.QueueDeclareAsync(
-                queue: QueueNaming.BuildQueueName(_options.AppName, QueueNaming.Channel),
-                passive: false,
-                durable: false,
-                exclusive: true,
-                autoDelete: true,
-                arguments: null,
-                noWait: false,
-                cancellationToken: cancellationToken);
-
-            // Duplicate routing keys are bound only once.
-            foreach (var routingKey in options.SubscriptionRoutingKeys.Distinct(StringComparer.Ordinal))
+            if (options.Direction != MessageChannelDirection.SendOnly)
             {
-                await consumerChannel.QueueBindAsync(queue.QueueName, options.ExchangeName, routingKey, cancellationToken: cancellationToken);
+                var consumerChannel = _channel;
+                // Exclusive, auto-delete and non-durable: the queue belongs to this connection and
+                // disappears with it.
+                var queue = await consumerChannel.QueueDeclareAsync(
+                    queue: QueueNaming.BuildQueueName(_options.AppName, QueueNaming.Channel),
+                    passive: false,
+                    durable: false,
+                    exclusive: true,
+                    autoDelete: true,
+                    arguments: null,
+                    noWait: false,
+                    cancellationToken: cancellationToken);
+
+                // Duplicate routing keys are bound only once.
+                foreach (var routingKey in options.SubscriptionRoutingKeys.Distinct(StringComparer.Ordinal))
+                {
+                    await consumerChannel.QueueBindAsync(queue.QueueName, options.ExchangeName, routingKey, cancellationToken: cancellationToken);
+                }
+
+                // A prefetch of 0 would mean unlimited, so 0 is replaced by 100.
+                await consumerChannel.BasicQosAsync(prefetchSize: 0, prefetchCount: options.PrefetchCount == 0 ? (ushort)100 : options.PrefetchCount, global: false, cancellationToken: cancellationToken);
+
+                var consumer = new AsyncEventingBasicConsumer(consumerChannel);
+                consumer.ReceivedAsync += async (_, eventArgs) =>
+                {
+                    try
+                    {
+                        // Acked only after handlers return; a throwing handler causes a requeue and
+                        // the message can be redelivered repeatedly.
+                        MessageReceived?.Invoke(this, new MessageReceivedEventArgs(eventArgs.RoutingKey, eventArgs.Body.ToArray()));
+                        await consumerChannel.BasicAckAsync(eventArgs.DeliveryTag, multiple: false);
+                    }
+                    catch
+                    {
+                        await consumerChannel.BasicNackAsync(eventArgs.DeliveryTag, multiple: false, requeue: true);
+                        throw;
+                    }
+                };
+
+                _consumerTag = await consumerChannel.BasicConsumeAsync(queue: queue.QueueName, autoAck: false, consumer: consumer, cancellationToken: cancellationToken);
             }
-
-            // A prefetch of 0 would mean unlimited, so 0 is replaced by 100.
-            await consumerChannel.BasicQosAsync(prefetchSize: 0, prefetchCount: options.PrefetchCount == 0 ? (ushort)100 : options.PrefetchCount, global: false, cancellationToken: cancellationToken);
-
-            var consumer = new AsyncEventingBasicConsumer(consumerChannel);
-            consumer.ReceivedAsync += async (_, eventArgs) =>
-            {
-                try
-                {
-                    // Acked only after handlers return; a throwing handler causes a requeue and
-                    // the message can be redelivered repeatedly.
-                    MessageReceived?.Invoke(this, new MessageReceivedEventArgs(eventArgs.RoutingKey, eventArgs.Body.ToArray()));
-                    await consumerChannel.BasicAckAsync(eventArgs.DeliveryTag, multiple: false);
-                }
-                catch
-                {
-                    await consumerChannel.BasicNackAsync(eventArgs.DeliveryTag, multiple: false, requeue: true);
-                    throw;
-                }
-            };
-
-            _consumerTag = await consumerChannel.BasicConsumeAsync(queue: queue.QueueName, autoAck: false, consumer: consumer, cancellationToken: cancellationToken);
+        }
+        catch
+        {
+            await StopAsync(CancellationToken.None);
+            throw;
         }
 
         ConnectionStateChanged?.Invoke(this, true);

@@ -9,6 +9,7 @@ internal class ChunkedRequestBuilder
     private bool _isComplete;
     private byte[]? _metadata;
     public DateTime CreatedAt { get; } = DateTime.UtcNow;
+    public DateTime LastActivity { get; private set; } = DateTime.UtcNow;
 
     public bool IsComplete => _isComplete;
     public byte[]? Metadata => _metadata;
@@ -21,6 +22,7 @@ internal class ChunkedRequestBuilder
     /// <returns>True if the chunk was added successfully.</returns>
     public bool AddChunk(int sequenceNumber, byte[] data)
     {
+        LastActivity = DateTime.UtcNow;
         if (sequenceNumber == 0)
         {
             _isComplete = true;
@@ -37,6 +39,7 @@ internal class ChunkedRequestBuilder
     /// <param name="metadata">The metadata bytes.</param>
     public void SetMetadata(byte[] metadata)
     {
+        LastActivity = DateTime.UtcNow;
         _metadata = metadata;
     }
 

@@ -57,8 +57,7 @@ public static class PathValidator
         var normalized = NormalizePath(relativePath);
 
         // Remove leading separators to prevent Path.Combine from treating it as absolute path
-        if (normalized.StartsWith(Path.DirectorySeparatorChar.ToString()))
-            normalized = normalized.Substring(1);
+        normalized = normalized.TrimStart(Path.DirectorySeparatorChar);
 
         return Path.Combine(baseDirectory, normalized);
     }

@@ -126,6 +126,11 @@ public class SecureConnectServer : ISecureConnectServer, IDisposable
             {
                 _isRunning = false;
             }
+            // Disposing closes what was opened before the failure.
+            _channel?.Dispose();
+            _channel = null;
+            _connection?.Dispose();
+            _connection = null;
             throw;
         }
     }
@@ -225,7 +230,7 @@ public class SecureConnectServer : ISecureConnectServer, IDisposable
                         // If there were parts after the command, update the body to be only the remaining part
                         if (parts.Length > 1)
                         {
-                            body = Encoding.UTF8.GetBytes(parts[1]);
+                            body = body[(Array.IndexOf(body, (byte)' ') + 1)..];
                         }
                         else
                         {
@@ -238,6 +243,10 @@ public class SecureConnectServer : ISecureConnectServer, IDisposable
             // Handle STOR: store the metadata and wait for chunks before processing
             if (command == "STOR" && !string.IsNullOrEmpty(props.CorrelationId))
             {
+                // A transfer idle past the timeout has been given up by its client: its data is dropped.
+                foreach (var stale in _incomingChunks.Where(t => DateTime.UtcNow - t.Value.LastActivity > TimeSpan.FromMilliseconds(_options.DefaultTimeoutMs)))
+                    _incomingChunks.TryRemove(stale.Key, out _);
+
                 // Store the metadata (JSON with path, totalSize, checksum)
                 var builder = _incomingChunks.GetOrAdd(props.CorrelationId, _ => new ChunkedRequestBuilder());
                 builder.SetMetadata(body);

@@ -55,7 +55,8 @@ public class HashFileHandler : ChunkedCommandHandler
             var hashResult = new HashResult
             {
                 FilePath = request.FilePath,
-                Algorithm = request.Algorithm,
+                // An algorithm the switch below does not know is hashed, and so named, as SHA256.
+                Algorithm = request.Algorithm.ToUpperInvariant() is "MD5" or "SHA1" or "SHA256" or "SHA512" ? request.Algorithm : "SHA256",
                 Hash = hash,
                 FileSize = fileInfo.Length
             };
