@@ -171,7 +171,7 @@ public class FileServiceTests : IAsyncLifetime
         await using var connection = await factory.CreateConnectionAsync();
         await using var channel = await connection.CreateChannelAsync(new CreateChannelOptions(true, true));
         var correlationId = Guid.NewGuid().ToString();
-        async Task SendAsync(string? type, byte[] body, string queue = "", string? id = null) => await channel.BasicPublishAsync("", queue == "" ? _config.QueueName : queue, false,
+        async Task SendAsync(string? type, byte[] body, string? queue = null, string? id = null) => await channel.BasicPublishAsync("", queue ?? _config.QueueName, false,
             new BasicProperties { CorrelationId = id ?? correlationId, MessageId = "STOR", Type = type }, body);
         byte[] Request(string path) => JsonSerializer.SerializeToUtf8Bytes(new StoreFileRequest { DestinationPath = path });
 
