@@ -18,7 +18,7 @@ public class ChunkedTransferManager
     /// Initializes a new instance of ChunkedTransferManager.
     /// </summary>
     /// <param name="chunkSize">Size of each chunk in bytes (default 8192)</param>
-    public ChunkedTransferManager(int chunkSize = 8192)
+    public ChunkedTransferManager(int chunkSize = ProtocolConstants.DefaultChunkSize)
     {
         // Zero would make the chunking loop never advance, so only positive sizes are allowed.
         if (chunkSize <= 0)
@@ -67,7 +67,7 @@ public class ChunkedTransferManager
         // Send termination message
         yield return new DataChunk
         {
-            Sequence = 0, // Termination message has sequence 0
+            Sequence = ProtocolConstants.TerminationSequence,
             Data = Encoding.UTF8.GetBytes(terminationMessage),
             TerminationMessage = terminationMessage
         };

@@ -17,7 +17,7 @@ public abstract class ChunkedCommandHandler
     /// <param name="terminationMessage">The termination message.</param>
     /// <param name="chunkSize">The chunk size in bytes.</param>
     /// <param name="cancellationToken">The cancellation token.</param>
-    protected async Task SendChunkedResponseAsync(IChannel channel, MessageContext context, byte[] data, string terminationMessage, int chunkSize = 8192, CancellationToken cancellationToken = default)
+    protected async Task SendChunkedResponseAsync(IChannel channel, MessageContext context, byte[] data, string terminationMessage, int chunkSize = ProtocolConstants.DefaultChunkSize, CancellationToken cancellationToken = default)
     {
         if (string.IsNullOrEmpty(context.ReplyTo))
             return;
@@ -48,7 +48,7 @@ public abstract class ChunkedCommandHandler
     /// <param name="terminationMessage">The termination message.</param>
     /// <param name="chunkSize">The chunk size in bytes.</param>
     /// <param name="cancellationToken">The cancellation token.</param>
-    protected async Task SendChunkedTextResponseAsync(IChannel channel, MessageContext context, string text, string terminationMessage, int chunkSize = 8192, CancellationToken cancellationToken = default)
+    protected async Task SendChunkedTextResponseAsync(IChannel channel, MessageContext context, string text, string terminationMessage, int chunkSize = ProtocolConstants.DefaultChunkSize, CancellationToken cancellationToken = default)
     {
         var data = System.Text.Encoding.UTF8.GetBytes(text);
         await SendChunkedResponseAsync(channel, context, data, terminationMessage, chunkSize, cancellationToken);
@@ -71,7 +71,7 @@ public abstract class ChunkedCommandHandler
         var props = new BasicProperties
         {
             CorrelationId = context.CorrelationId,
-            Type = 0.ToString()
+            Type = ProtocolConstants.TerminationSequence.ToString()
         };
 
         var data = System.Text.Encoding.UTF8.GetBytes(errorMessage);

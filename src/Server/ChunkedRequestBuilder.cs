@@ -1,5 +1,7 @@
 namespace SecureConnect.Server;
 
+using SecureConnect.Core;
+
 /// <summary>
 /// Helper class for assembling chunked requests.
 /// </summary>
@@ -23,7 +25,7 @@ internal class ChunkedRequestBuilder
     public bool AddChunk(int sequenceNumber, byte[] data)
     {
         LastActivity = DateTime.UtcNow;
-        if (sequenceNumber == 0)
+        if (sequenceNumber == ProtocolConstants.TerminationSequence)
         {
             _isComplete = true;
             return true;

@@ -1,4 +1,5 @@
 using RabbitMQ.Client;
+using SecureConnect.Core;
 using SecureConnect.Models;
 using System.Text;
 using System.Text.Json;
@@ -154,6 +155,6 @@ public class RemoveDirectoryHandler : ChunkedCommandHandler
         var json = JsonSerializer.Serialize(result);
         // Every reply, success or error, ends with the same termination text so the caller can
         // stop reading after one pattern.
-        await SendChunkedTextResponseAsync(channel, context, json, "End of list", 8192, cancellationToken);
+        await SendChunkedTextResponseAsync(channel, context, json, "End of list", ProtocolConstants.DefaultChunkSize, cancellationToken);
     }
 }

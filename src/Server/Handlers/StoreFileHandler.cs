@@ -152,7 +152,7 @@ namespace SecureConnect.Server.Handlers
             var json = JsonSerializer.Serialize(result);
             // Uses a different termination text than directory removal; the client must match on
             // this exact string.
-            await SendChunkedTextResponseAsync(channel, context, json, "End of upload", 8192, cancellationToken);
+            await SendChunkedTextResponseAsync(channel, context, json, "End of upload", ProtocolConstants.DefaultChunkSize, cancellationToken);
         }
     }
 }
