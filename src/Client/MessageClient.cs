@@ -294,9 +294,8 @@ namespace SecureConnect.Client
             };
 
             // Start consuming from the named queue
-            string queueToConsume = queueName;
             string consumerTag = await _rabbitChannel.BasicConsumeAsync(
-                queue: queueToConsume,
+                queue: queueName,
                 autoAck: false,
                 consumer: consumer);
 

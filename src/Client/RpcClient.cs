@@ -306,7 +306,7 @@ namespace SecureConnect.Client
             // upload is still matched.
             _callbackMapper[correlationId] = tcs;
 
-            var messageBytes = System.Text.Encoding.UTF8.GetBytes(message);
+            var messageBytes = Encoding.UTF8.GetBytes(message);
 
             await _channel.BasicPublishAsync(
                 exchange: string.Empty,

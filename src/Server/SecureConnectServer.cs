@@ -265,13 +265,13 @@ public class SecureConnectServer : ISecureConnectServer, IDisposable
                 {
                     string replyTo = context.ReplyTo;
 
-                    var props2 = new BasicProperties
+                    var errorProps = new BasicProperties
                     {
                         CorrelationId = context.CorrelationId
                     };
 
                     var errorMsg = Encoding.UTF8.GetBytes("Unknown command");
-                    await _channel.BasicPublishAsync("", replyTo, false, props2, errorMsg, cancellationToken);
+                    await _channel.BasicPublishAsync("", replyTo, false, errorProps, errorMsg, cancellationToken);
                 }
             }
         }

@@ -111,7 +111,7 @@ namespace SecureConnect.Server.Handlers
                 }
 
                 // Write file to disk
-                await SecureConnect.Core.CompatibilityExtensions.WriteAllBytesAsyncCompat(safePath, fileData, cancellationToken);
+                await CompatibilityExtensions.WriteAllBytesAsyncCompat(safePath, fileData, cancellationToken);
 
                 // Send success response
                 var successResult = new StoreFileResult
